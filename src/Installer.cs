@@ -56,7 +56,7 @@ namespace SetupCustomAction
                 string[] logfiles =  Directory.GetFiles(directory, "*.date");
                 if (logfiles.Length == 0)
                 {
-                    string fileName = DateToFieName();
+                    string fileName = DateToFileName();
                     string fullFilename = Path.Combine(directory, fileName);
                     try
                     {
@@ -97,7 +97,7 @@ namespace SetupCustomAction
             }
         }
 
-        private static string DateToFieName()
+        private static string DateToFileName()
         {
             var aa = DateTime.Now;
             // The whole-day OLE Automation date is used, which has five digits for current dates,
