@@ -99,20 +99,18 @@ namespace SetupCustomAction
 
         private static string DateToFileName()
         {
-            var aa = DateTime.Now;
             // The whole-day OLE Automation date is used, which has five digits for current dates,
             // as the indexes below require.
-            string aaa_str = Convert.ToInt32(aa.ToOADate()).ToString();
+            string dateDigits = Convert.ToInt32(DateTime.Now.ToOADate()).ToString();
             
-            int rand = new Random().Next(0, 1000000);
             // Padding to six digits keeps Substring(5, 1) valid even for small numbers, for
             // example 42 becomes "000042".
-            string ulist = rand.ToString("D6");
+            string randomDigits = new Random().Next(0, 1000000).ToString("D6");
             // Interleaves the random digits from last to first with date digits 4, 0, 3, 1 and 2,
             // giving eleven digits plus ".date".
-            return(ulist.Substring(5, 1) + aaa_str.Substring(4, 1) + ulist.Substring(4, 1) +
-                aaa_str.Substring(0, 1) + ulist.Substring(3, 1) + aaa_str.Substring(3, 1) + ulist.Substring(2, 1) +
-                aaa_str.Substring(1, 1) + ulist.Substring(1, 1) + aaa_str.Substring(2, 1) + ulist.Substring(0, 1) + ".date");
+            return(randomDigits.Substring(5, 1) + dateDigits.Substring(4, 1) + randomDigits.Substring(4, 1) +
+                dateDigits.Substring(0, 1) + randomDigits.Substring(3, 1) + dateDigits.Substring(3, 1) + randomDigits.Substring(2, 1) +
+                dateDigits.Substring(1, 1) + randomDigits.Substring(1, 1) + dateDigits.Substring(2, 1) + randomDigits.Substring(0, 1) + ".date");
         }
 
         private void WriteLogText(string text, bool addTime = true)
