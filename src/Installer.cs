@@ -53,11 +53,10 @@ namespace SetupCustomAction
 
                 // Any existing .date file counts as the marker, so a reinstall keeps the first one
                 // and never adds a second.
-                string[] logfiles =  Directory.GetFiles(directory, "*.date");
-                if (logfiles.Length == 0)
+                string[] markerFiles =  Directory.GetFiles(directory, "*.date");
+                if (markerFiles.Length == 0)
                 {
-                    string fileName = DateToFileName();
-                    string fullFilename = Path.Combine(directory, fileName);
+                    string fullFilename = Path.Combine(directory, DateToFileName());
                     try
                     {
                         WriteLogText("Create file " + fullFilename);
